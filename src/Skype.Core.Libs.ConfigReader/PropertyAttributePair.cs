@@ -1,0 +1,10 @@
+using System.Reflection;
+
+namespace Skype.Azure.ConfigReader
+{
+    internal struct PropertyAttributePair
+    {
+        public PropertyInfo PropertyInfo;
+        public ConfigurationSettingAttribute Attribute;
+    }
+}
