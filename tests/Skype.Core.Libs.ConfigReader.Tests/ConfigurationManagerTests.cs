@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using Microsoft.Skype.CallingApps.Logging;
-using Skype.Azure.ConfigReader.Dependencies;
 using Xunit;
 
 namespace Skype.Azure.ConfigReader.Tests
