@@ -57,7 +57,15 @@ namespace Skype.Azure.ConfigReader
                 strValue = this.decryptor.DecryptString(strValue);
             }
 
-            return this.primitiveTypeValueConverter.ConvertSettingValueToRightType(strValue, typeOfValue, property);
+            try
+            {
+                return this.primitiveTypeValueConverter.ConvertSettingValueToRightType(strValue, typeOfValue, property);
+            }
+            catch (BadConfigurationTypeException) when (isEncrypted && !string.IsNullOrEmpty(strValue))
+            {
+                // the decrypted value is a secret: keep it, and the parser's message that may hold it, out of the exception
+                throw new BadConfigurationTypeException($"Failed to parse decrypted value for setting. It is not a valid {typeOfValue.FullName}");
+            }
         }
 
         private object ReadList(bool isEncrypted, PropertyInfo property,

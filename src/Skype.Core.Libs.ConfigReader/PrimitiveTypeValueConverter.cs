@@ -40,6 +40,14 @@ namespace Skype.Azure.ConfigReader
             {
                 return ParseValueType(stringValue, destinationType, s => ulong.Parse(s));
             }
+            else if (destinationType == typeof(short))
+            {
+                return ParseValueType(stringValue, destinationType, s => short.Parse(s));
+            }
+            else if (destinationType == typeof(ushort))
+            {
+                return ParseValueType(stringValue, destinationType, s => ushort.Parse(s));
+            }
             else if (destinationType == typeof(Uri))
             {
                 return ParseValueType(stringValue, destinationType, s => new Uri(s));

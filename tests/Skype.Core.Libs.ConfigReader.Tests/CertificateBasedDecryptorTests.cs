@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using Xunit;
@@ -11,6 +12,11 @@ namespace Skype.Azure.ConfigReader.Tests
         [ConfigurationSetting("password", IsEncrypted = true)] public string Password { get; private set; }
         [ConfigurationSetting("keys", IsEncrypted = true)] public List<string> Keys { get; private set; }
         [ConfigurationSetting("tokens", IsEncrypted = true)] public Dictionary<string, string> Tokens { get; private set; }
+    }
+
+    public class SecretMode
+    {
+        [ConfigurationSetting("mode", IsEncrypted = true)] public Mode Mode { get; private set; }
     }
 
     public class CertificateBasedDecryptorTests
@@ -33,6 +39,21 @@ namespace Skype.Azure.ConfigReader.Tests
             Assert.Equal("p@ss", config.Password);
             Assert.Equal(new List<string> { "k1", "k2" }, config.Keys);
             Assert.Equal("t1", config.Tokens["a"]);
+        }
+
+        [Fact]
+        public void DecryptedValueThatDoesNotParseIsNotShown()
+        {
+            var decryptor = new CertificateBasedDecryptor(this.certificate);
+            var provider = new TestProvider();
+            provider.Values["mode"] = decryptor.EncryptString("s3cret");
+            var logger = new RecordingLogger();
+
+            var ex = Assert.Throws<ConfigurationErrorsException>(() => new ConfigurationManager<SecretMode>(provider, decryptor, logger));
+
+            Assert.Contains("mode", ex.Message);
+            Assert.DoesNotContain("s3cret", ex.ToString());
+            Assert.DoesNotContain(logger.Errors, e => e.Contains("s3cret"));
         }
 
         [Fact]

@@ -18,6 +18,8 @@ namespace Skype.Azure.ConfigReader.Tests
     public class AllTypes
     {
         [ConfigurationSetting("s")] public string S { get; private set; }
+        [ConfigurationSetting("sh")] public short Sh { get; private set; }
+        [ConfigurationSetting("ush")] public ushort Ush { get; private set; }
         [ConfigurationSetting("i")] public int I { get; private set; }
         [ConfigurationSetting("u")] public uint U { get; private set; }
         [ConfigurationSetting("l")] public long L { get; private set; }
@@ -101,6 +103,8 @@ namespace Skype.Azure.ConfigReader.Tests
         public void ReadsEveryTypedSetting()
         {
             this.provider.Values["s"] = "text";
+            this.provider.Values["sh"] = "-300";
+            this.provider.Values["ush"] = "60000";
             this.provider.Values["i"] = "-5";
             this.provider.Values["u"] = "5";
             this.provider.Values["l"] = "-5000000000";
@@ -119,6 +123,8 @@ namespace Skype.Azure.ConfigReader.Tests
             var config = new ConfigurationManager<AllTypes>(this.provider, null, null).GetConfiguration();
 
             Assert.Equal("text", config.S);
+            Assert.Equal((short)-300, config.Sh);
+            Assert.Equal((ushort)60000, config.Ush);
             Assert.Equal(-5, config.I);
             Assert.Equal(5u, config.U);
             Assert.Equal(-5000000000L, config.L);
