@@ -90,9 +90,9 @@ namespace Skype.Azure.ConfigReader
             }
 
             var jTokens = JObject.Parse(strValue);
-            var jTokenPairs = ((IEnumerable<KeyValuePair<string, JToken>>)jTokens).Select(token => new { token, key = this.ReadValue(false, property, token.Key, typeOfKey) });
-            var values = jTokenPairs.Select(a => new { pair = a, value = this.ReadValue(isEncrypted, property, a.token.Value.ToString(), typeOfInnerValue) });
-            var collection = values.Select(a => new Tuple<object, object>(a.pair.key, a.value));
+            var collection = ((IEnumerable<KeyValuePair<string, JToken>>)jTokens).Select(token => new Tuple<object, object>(
+                this.ReadValue(false, property, token.Key, typeOfKey),
+                this.ReadValue(isEncrypted, property, token.Value.ToString(), typeOfInnerValue)));
             return TypeUtils.ToDictionary(collection, typeOfKey, typeOfInnerValue);
         }
 
@@ -102,10 +102,8 @@ namespace Skype.Azure.ConfigReader
             var currentObject = Activator.CreateInstance(typeOfObject);
             if (!string.IsNullOrEmpty(strValue))
             {
-                var jTokenPairs = ((IEnumerable<KeyValuePair<string, JToken>>)JObject.Parse(strValue)).Select(token => new { token, key = token.Key });
-                var values = jTokenPairs
-                    .Select(a => new { pair = a, value = this.ReadValue(isEncrypted, property, a.token.Value.ToString(), typeOfObject.GetProperty(a.key).PropertyType) });
-                var collection = values.Select(a => new { key = a.pair.token.Key, value = a.value });
+                var collection = ((IEnumerable<KeyValuePair<string, JToken>>)JObject.Parse(strValue))
+                    .Select(token => new { key = token.Key, value = this.ReadValue(isEncrypted, property, token.Value.ToString(), typeOfObject.GetProperty(token.Key).PropertyType) });
                 foreach (var valueTuple in collection)
                 {
                     typeOfObject.GetProperty(valueTuple.key).SetValue(currentObject, valueTuple.value);
