@@ -73,19 +73,17 @@ namespace Skype.Azure.ConfigReader
         {
             if (strValue == null)
             {
-                throw new BadConfigurationTypeException($"Configuration setting can not be null");
+                throw new BadConfigurationTypeException("Configuration setting can not be null");
             }
 
-            Exception ex;
             try
             {
                 return parser(strValue);
             }
-            catch (FormatException ex1) { ex = ex1; }
-            catch (ArgumentException ex1) { ex = ex1; }
-            catch (OverflowException ex1) { ex = ex1; }
-
-            throw new BadConfigurationTypeException($"Failed to parse value '{strValue}' for setting. It is not a valid {type.FullName}", ex);
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException || ex is OverflowException)
+            {
+                throw new BadConfigurationTypeException($"Failed to parse value '{strValue}' for setting. It is not a valid {type.FullName}", ex);
+            }
         }
     }
 }
