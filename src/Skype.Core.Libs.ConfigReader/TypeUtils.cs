@@ -25,8 +25,8 @@ namespace Skype.Azure.ConfigReader
 
         public static object ToDictionary(object collection, Type keyType, Type valueType)
         {
-            var listMethod = GetToDictionaryMethod(keyType, valueType);
-            return listMethod.Invoke(null, new[] { collection });
+            var dictionaryMethod = GetToDictionaryMethod(keyType, valueType);
+            return dictionaryMethod.Invoke(null, new[] { collection });
         }
 
         private static object ToDictionary<TKey, TValue>(IEnumerable<Tuple<object, object>> collection)
